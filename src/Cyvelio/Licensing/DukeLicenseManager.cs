@@ -319,7 +319,7 @@ namespace Cyvelio.Licensing
       {
         var releaseId = (string)decision["jti"];
 
-        var result = await EntClient.AuthzApi.ReleaseLicenseAsync(releaseId, ResponseType.JWT);
+        await EntClient.AuthzApi.ReleaseLicenseAsync(releaseId, ResponseType.JWT);
       }
       finally
       {
